@@ -802,6 +802,9 @@ namespace Md203FirmwareTool
             Panel bottom = new Panel();
             bottom.Dock = DockStyle.Bottom;
             bottom.Height = 48;
+            // The panel takes the form's width before its anchored controls are placed, so
+            // docking does not stretch them past the right edge.
+            bottom.Width = ClientSize.Width;
             progress = new ProgressBar();
             progress.Left = 10;
             progress.Top = 15;
