@@ -152,6 +152,28 @@ namespace Md203FirmwareTool
                 for (int i = 0; i < filled.Data.Length; i++) Check(normalizedImage.Data[i] == filled.Data[i], "Normalized zero-filled bytes roundtrip");
                 log.AppendLine("PASS 00 hole fill, explicit gap output, unchanged actual end and independent CRC.");
 
+                // Each HEX text breaks one rule of Read on a known physical line: a wrong checksum
+                // (01+28+00+00+01 needs D6), a record after EOF behind a blank line that still
+                // counts, a byte at the exclusive limit 0xFF00, and 0x2800 written twice with
+                // different values. Each must be rejected for that reason, naming the line.
+                string[] badHex = {
+                    ":0128000001D5\n:00000001FF\n",
+                    ":0128000001D6\n\n:00000001FF\n:00000001FF\n",
+                    ":0128000001D6\n:01FF000001FF\n:00000001FF\n",
+                    ":0128000001D6\n:0128000002D5\n:00000001FF\n"
+                };
+                string[] badMessage = { "第1行：HEX记录校验和错误", "第4行：EOF之后仍有记录", "第2行：地址0x0000FF00超出允许区域", "第2行：重叠地址的数据冲突" };
+                for (int i = 0; i < badHex.Length; i++)
+                {
+                    string badPath = Path.Combine(directory, "bad" + i + ".hex");
+                    File.WriteAllText(badPath, badHex[i], Encoding.ASCII);
+                    string message = null;
+                    try { ImageBuilder.Read(badPath, 0x2800, 0xFF00, true); }
+                    catch (InvalidDataException rejection) { message = rejection.Message; }
+                    Check(message != null && message.StartsWith(badMessage[i], StringComparison.Ordinal), "HEX reject: " + badMessage[i]);
+                }
+                log.AppendLine("PASS HEX rejects wrong checksum, record after EOF, byte outside range and conflicting overlap by line.");
+
                 string batch = Path.Combine(directory, "batch");
                 string bootDir = Path.Combine(batch, "BOOT");
                 string appDir = Path.Combine(batch, "APP");
