@@ -609,10 +609,9 @@ namespace Md203FirmwareTool
                     // after the whole text has been written.
                     WriteAtomic(outputPath, Encoding.ASCII.GetBytes(ImageBuilder.Merge(boot, image, feature)));
                     result.Success++;
-                    // The CRC count is recomputed here with the literal 512, matching
-                    // CrcBlockSize.
+                    // The CRC count is recomputed here as in Feature.
                     Emit(log, "成功：" + Path.GetFileName(app) + " -> " + outputName +
-                        "；APP " + image.Data.Length + "B，CRC " + ((image.Data.Length + 511) / 512) +
+                        "；APP " + image.Data.Length + "B，CRC " + ((image.Data.Length + ImageBuilder.CrcBlockSize - 1) / ImageBuilder.CrcBlockSize) +
                         "组，空洞补00 " + image.HoleCount + "B。");
                 }
                 catch (Exception ex)
