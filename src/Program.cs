@@ -529,8 +529,6 @@ namespace Md203FirmwareTool
         /// </summary>
         private static BatchSummary RunCore(string root, Action<string> log, BatchSummary result)
         {
-            // The boot image must fit in [0, 0x2800), which is where the app region begins.
-            const int bootSearchEnd = 0x2800;
             string bootDirectory = Path.Combine(root, "BOOT");
             string appDirectory = Path.Combine(root, "APP");
             string output = Path.Combine(root, "OUTPUT");
@@ -557,8 +555,9 @@ namespace Md203FirmwareTool
             FirmwareImage boot;
             try
             {
-                // Start 0 without detection, so a HEX boot must contain a byte at address 0.
-                boot = ImageBuilder.Read(boots[0], 0, bootSearchEnd, false);
+                // Start 0 without detection, so a HEX boot must contain a byte at address 0. The
+                // boot image must fit in [0, 0x2800), which is where the app region begins.
+                boot = ImageBuilder.Read(boots[0], 0, ImageBuilder.AppStart, false);
             }
             catch (Exception ex)
             {
