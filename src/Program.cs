@@ -470,7 +470,7 @@ namespace Md203FirmwareTool
                 text.Append(value.ToString("X2"));
                 sum += value;
             }
-            text.Append((((-sum) & 0xFF)).ToString("X2")).AppendLine();
+            text.Append(((-sum) & 0xFF).ToString("X2")).AppendLine();
         }
     }
 
