@@ -9,7 +9,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Md203FirmwareTool
 {
