@@ -61,7 +61,7 @@ xvfb-run -a -s "-screen 0 1024x768x24" bash -c '
     kill $pid
     exit 2' _ "$work/window"
 code=$?
-[ $code -ne 1 ]
+[ -f "$work/window/OUTPUT/FW_A.ihex" ]
 result $? "the window runs the batch beside the executable into OUTPUT/FW_A.ihex"
 [ $code -eq 0 ]
 result $? "the window's 关闭 button ends the program after the batch (exit $code)"
